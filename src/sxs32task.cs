@@ -56,12 +56,11 @@ namespace sxs32msbuild
 			IntPtr ptr = new IntPtr ();
 
 			uint ToolPath = 0;
-			// SearchPath returns 0 when the file is not found. It returns a length greater than
-			// the buffer when the path does not fit in 260 characters, and this positive length
-			// also takes the first branch.
+			// SearchPath returns 0 when the file is not found. It returns the size it needs when
+			// the path does not fit in the buffer and writes nothing, so that is no hit either.
 			ToolPath = SearchPath ( null, toolpath, null, fpath.Capacity, fpath, out ptr );
 
-			if (0 < ToolPath) {
+			if (0 < ToolPath && ToolPath < fpath.Capacity) {
 				return fpath.ToString ();
 			} else {
 				// Each entry is "key|valueName". An empty value name reads the key's default

@@ -124,6 +124,18 @@ namespace sxs32msbuild.Tests
 		}
 
 		[Fact]
+		public void AToolOnAPathLongerThanTheBufferFallsBackToTheRegistry ()
+		{
+			var longFolder = Path.Combine ( folder, new string ( 'd', 250 ) );
+			Directory.CreateDirectory ( longFolder );
+			File.Copy ( Path.Combine ( Stubs, "sxs32cmd.exe" ), Path.Combine ( longFolder, "sxs32cmd.exe" ) );
+			Register ( "software/microsoft/windows/currentversion/app paths/sxs32cmd.exe", "Path", "\"" + Stubs + "\"" );
+			string log;
+			Assert.Equal ( 0, Build ( "ProjectFile=\"p.sxs\" TraceLevel=\"6\"", "n", out log, longFolder + ":/usr/bin:/bin" ) );
+			Assert.Contains ( "Tool " + Path.Combine ( Stubs, "sxs32cmd.exe" ) + " execution started", log );
+		}
+
+		[Fact]
 		public void StandardOutputFollowsTraceLevel ()
 		{
 			string log;
