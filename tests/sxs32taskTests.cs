@@ -13,6 +13,7 @@ namespace sxs32msbuild.Tests
 	/// </summary>
 	public class sxs32taskTests : IDisposable
 	{
+		const string AppPaths = "software/microsoft/windows/currentversion/app paths/sxs32cmd.exe";
 		static readonly string Stubs = FindStubs ();
 		readonly string folder = Path.Combine ( Path.GetTempPath (), "sxs32test-" + Guid.NewGuid ().ToString ( "N" ) );
 		readonly string registry;
@@ -108,7 +109,7 @@ namespace sxs32msbuild.Tests
 		public void TheToolIsFoundOnPathThenInTheRegistry ( string where )
 		{
 			if ("app paths" == where)
-				Register ( "software/microsoft/windows/currentversion/app paths/sxs32cmd.exe", "Path", "\"" + Stubs + "\"" );
+				Register ( AppPaths, "Path", "\"" + Stubs + "\"" );
 			if ("installer" == where)
 				Register ( "software/microsoft/windows/currentversion/installer/userdata/s-1-5-18/components/cc57b97ff88e80d4fa56d8a451bd199f",
 					"B540D6ECD9291C1419E4BBC7FCFDB07F", Path.Combine ( Stubs, "sxs32cmd.exe" ) );
@@ -129,9 +130,9 @@ namespace sxs32msbuild.Tests
 			var longFolder = Path.Combine ( folder, new string ( 'd', 250 ) );
 			Directory.CreateDirectory ( longFolder );
 			File.Copy ( Path.Combine ( Stubs, "sxs32cmd.exe" ), Path.Combine ( longFolder, "sxs32cmd.exe" ) );
-			Register ( "software/microsoft/windows/currentversion/app paths/sxs32cmd.exe", "Path", "\"" + Stubs + "\"" );
+			Register ( AppPaths, "Path", "\"" + Stubs + "\"" );
 			string log;
-			Assert.Equal ( 0, Build ( "ProjectFile=\"p.sxs\" TraceLevel=\"6\"", "n", out log, longFolder + ":/usr/bin:/bin" ) );
+			Assert.Equal ( 0, Build ( "ProjectFile=\"p.sxs\"", "n", out log, longFolder + ":/usr/bin:/bin" ) );
 			Assert.Contains ( "Tool " + Path.Combine ( Stubs, "sxs32cmd.exe" ) + " execution started", log );
 		}
 
