@@ -53,14 +53,13 @@ namespace sxs32msbuild
 			var toolpath = "sxs32cmd.exe";
 
 			StringBuilder fpath = new StringBuilder ( 260 );
-			IntPtr ptr = new IntPtr ();
+			IntPtr ptr;
 
-			uint ToolPath = 0;
 			// SearchPath returns 0 when the file is not found. It returns the size it needs when
 			// the path does not fit in the buffer and writes nothing, so that is no hit either.
-			ToolPath = SearchPath ( null, toolpath, null, fpath.Capacity, fpath, out ptr );
+			uint length = SearchPath ( null, toolpath, null, fpath.Capacity, fpath, out ptr );
 
-			if (0 < ToolPath && ToolPath < fpath.Capacity) {
+			if (0 < length && length < fpath.Capacity) {
 				return fpath.ToString ();
 			} else {
 				// Each entry is "key|valueName". An empty value name reads the key's default
