@@ -50,14 +50,14 @@ namespace sxs32msbuild
 				protected override string GenerateFullPathToTool()
 		{
 			if (Debug) Log.LogMessage ( ">>> GenerateFullPathToTool" );
-			var toolpath = "sxs32cmd.exe";
+			var toolname = "sxs32cmd.exe";
 
 			StringBuilder fpath = new StringBuilder ( 260 );
 			IntPtr ptr;
 
 			// SearchPath returns 0 when the file is not found. It returns the size it needs when
 			// the path does not fit in the buffer and writes nothing, so that is no hit either.
-			uint length = SearchPath ( null, toolpath, null, fpath.Capacity, fpath, out ptr );
+			uint length = SearchPath ( null, toolname, null, fpath.Capacity, fpath, out ptr );
 
 			if (0 < length && length < fpath.Capacity) {
 				return fpath.ToString ();
@@ -83,10 +83,10 @@ namespace sxs32msbuild
 							// checking whether the value already names the executable or only its
 							// folder.
 							path = path.Trim ().Trim ( '"' );
-							if (path.ToLower ().EndsWith ( toolpath.ToLower () )) {
+							if (path.ToLower ().EndsWith ( toolname.ToLower () )) {
 								return path;
 							} else {
-								return Path.Combine ( path, toolpath );
+								return Path.Combine ( path, toolname );
 							}
 						}
 					}
@@ -96,7 +96,7 @@ namespace sxs32msbuild
 
 			// When nothing is found, the bare file name is returned and the process start falls
 			// back to its own lookup.
-			return toolpath;
+			return toolname;
 		}
 
 				protected override bool ValidateParameters()
