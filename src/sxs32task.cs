@@ -245,9 +245,9 @@ namespace sxs32msbuild
 		public int AutoFix { get { return pget ( _AutoFix ); } set { _AutoFix = pset ( value ); } }
 		public int UseGenericProcessorInRef { get { return pget ( _UseGenericProcessorInRef ); } set { _UseGenericProcessorInRef = pset ( value ); } }
 		public int UpdatePrivateAssemblyRef { get { return pget ( _UpdatePrivateAssemblyRef ); } set { _UpdatePrivateAssemblyRef = pset ( value ); } }
-		public uint EmbedClrManifestAs { get { return null != _EmbedClrManifestAs ? _EmbedClrManifestAs.Value : (uint)0; } set { _EmbedClrManifestAs = value; } }
+		public uint EmbedClrManifestAs { get { return null != _EmbedClrManifestAs ? _EmbedClrManifestAs.Value : 0; } set { _EmbedClrManifestAs = value; } }
 		public int CompressIntoMSI { get { return pget ( _CompressIntoMSI ); } set { _CompressIntoMSI = pset ( value ); } }
-		public uint FileSearchOrder { get { return null != _FileSearchOrder ? _FileSearchOrder.Value : (uint)0; } set { _FileSearchOrder = value; } }
+		public uint FileSearchOrder { get { return null != _FileSearchOrder ? _FileSearchOrder.Value : 0; } set { _FileSearchOrder = value; } }
 		public string ManifestFragmentPath { get; set; }
 		public string AssemblyVersionFromFile { get; set; }
 		public string ManifestSearchRootFolder { get; set; }
@@ -257,7 +257,7 @@ namespace sxs32msbuild
 		/// Reading TraceLevel when it is unset returns 2, but no /l switch is emitted and the log
 		/// importance stays at the unset behaviour.
 		/// </summary>
-		public uint TraceLevel { get { return null != _TraceLevel ? _TraceLevel.Value : (uint)2; } set { _TraceLevel = value; } }
+		public uint TraceLevel { get { return null != _TraceLevel ? _TraceLevel.Value : 2; } set { _TraceLevel = value; } }
 		public int QuietMode { get { return pget ( _QuietMode ); } set { _QuietMode = pset ( value ); } }
 		public int CopyNotMove { get { return pget ( _CopyNotMove ); } set { _CopyNotMove = pset ( value ); } }
 		public string ProcessorArchitecture { get; set; }
