@@ -104,7 +104,7 @@ namespace sxs32msbuild
 			if (Debug) Log.LogMessage ( ">>> ValidateParameters" );
 			if (Debug) Log.LogMessage ( ">>> Current folder: {0}", Directory.GetCurrentDirectory () );
 			if (string.IsNullOrWhiteSpace ( ProjectFile )) {
-				Log.LogError ( string.Format ( "sxs32cmd: Missing project file parameter." ) );
+				Log.LogError ( "sxs32cmd: Missing project file parameter." );
 				return false;
 			}
 			if (!string.IsNullOrWhiteSpace ( ProcessorArchitecture )) {
@@ -118,7 +118,7 @@ namespace sxs32msbuild
 				}
 			}
 			// Only checked when FileSearchOrder was set. The allowed range is 0 to 2.
-			if ((null != _FileSearchOrder && 2 < _FileSearchOrder)) {
+			if (null != _FileSearchOrder && 2 < _FileSearchOrder) {
 				Log.LogError ( string.Format ( "sxs32cmd: Invalid value '{0}' of 'FileSearchOrder'. Valid values are: 0,1,2.", _FileSearchOrder.Value ) );
 				return false;
 			}
