@@ -227,9 +227,9 @@ namespace sxs32msbuild
 			{
 				if (null == _TraceLevel)
 					return MessageImportance.Normal;
-				else if (_TraceLevel < 4 && null != _TraceLevel)
+				else if (_TraceLevel < 4)
 					return MessageImportance.Low;
-				else if (_TraceLevel < 6 && null != _TraceLevel)
+				else if (_TraceLevel < 6)
 					return MessageImportance.Normal;
 				else
 					return MessageImportance.High;
