@@ -312,7 +312,7 @@ namespace sxs32msbuild
 		protected bool? pset ( int val )
 		{
 			if (0 <= val)
-				return ( val == 0 ? false : true );
+				return 0 != val;
 			return null;
 		}
 	}
