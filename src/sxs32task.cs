@@ -40,14 +40,14 @@ namespace sxs32msbuild
 
 		protected override string ToolName
 		{
-						get
+			get
 			{
 				if (Debug) Log.LogMessage ( ">>> ToolName.get" );
-								return "sxs32cmd.exe";
+				return "sxs32cmd.exe";
 			}
 		}
 
-				protected override string GenerateFullPathToTool()
+		protected override string GenerateFullPathToTool()
 		{
 			if (Debug) Log.LogMessage ( ">>> GenerateFullPathToTool" );
 			var toolname = "sxs32cmd.exe";
@@ -99,7 +99,7 @@ namespace sxs32msbuild
 			return toolname;
 		}
 
-				protected override bool ValidateParameters()
+		protected override bool ValidateParameters()
 		{
 			if (Debug) Log.LogMessage ( ">>> ValidateParameters" );
 			if (Debug) Log.LogMessage ( ">>> Current folder: {0}", Directory.GetCurrentDirectory () );
@@ -125,7 +125,7 @@ namespace sxs32msbuild
 			return true;
 		}
 
-				protected override string GenerateCommandLineCommands()
+		protected override string GenerateCommandLineCommands()
 		{
 			if (Debug) Log.LogMessage ( ">>> GenerateCommandLineCommands" );
 			if (Debug) DumpAllSettings ( Log );
@@ -141,10 +141,6 @@ namespace sxs32msbuild
 			CommandLine.AppendFormat ( " \"{0}\"", ProjectFile );
 			if (!string.IsNullOrWhiteSpace ( LogFilePath ))
 				CommandLine.AppendFormat ( " /t:\"{0}\"", LogFilePath );
-
-
-
-
 
 			if (null != _AutoFix)
 				CommandLine.Append ( _AutoFix.Value ? " /a:1" : " /a:0" );
@@ -208,7 +204,7 @@ namespace sxs32msbuild
 			return CommandLine.ToString ();
 		}
 
-				protected override MessageImportance StandardErrorLoggingImportance
+		protected override MessageImportance StandardErrorLoggingImportance
 		{
 			get
 			{
@@ -216,12 +212,12 @@ namespace sxs32msbuild
 			}
 		}
 
-				/// <summary>
-				/// Unset TraceLevel logs stdout at Normal. Levels 0-3 map to Low, 4-5 to Normal,
-				/// and 6 or more to High, so a higher trace level makes the tool's output more
-				/// visible in the build log.
-				/// </summary>
-				protected override MessageImportance StandardOutputLoggingImportance
+		/// <summary>
+		/// Unset TraceLevel logs stdout at Normal. Levels 0-3 map to Low, 4-5 to Normal,
+		/// and 6 or more to High, so a higher trace level makes the tool's output more
+		/// visible in the build log.
+		/// </summary>
+		protected override MessageImportance StandardOutputLoggingImportance
 		{
 			get
 			{
@@ -236,7 +232,7 @@ namespace sxs32msbuild
 			}
 		}
 
-				public string ProjectFile { get; set; }
+		public string ProjectFile { get; set; }
 		public string LogFilePath { get; set; }
 		/// <summary>
 		/// Int properties that wrap nullable flags keep "not set" apart from "false". Only flags
@@ -294,11 +290,11 @@ namespace sxs32msbuild
 			Log.LogMessage ( "AdditionalOptions          = {0}", AdditionalOptions );
 		}
 
-				/// <summary>
-				/// Maps a tri-state flag to the int seen from MSBuild: unset gives -1, false gives
-				/// 0, true gives 1.
-				/// </summary>
-				protected int pget ( bool? val )
+		/// <summary>
+		/// Maps a tri-state flag to the int seen from MSBuild: unset gives -1, false gives
+		/// 0, true gives 1.
+		/// </summary>
+		protected int pget ( bool? val )
 		{
 			if (null == val) return -1;
 			if (false == val) return 0;
