@@ -169,7 +169,7 @@ namespace sxs32msbuild
 				CommandLine.AppendFormat ( " /g:\"{0}\"", AssemblyVersionFromFile );
 
 			if (!string.IsNullOrWhiteSpace ( ManifestSearchRootFolder ))
-				CommandLine.AppendFormat ( " /r:\"{0}\"", ManifestSearchRootFolder );
+				CommandLine.AppendFormat ( " /r:\"{0}\"", ManifestSearchRootFolder.TrimEnd ( '\\' ) );
 
 			if (!string.IsNullOrWhiteSpace ( DestinationFolder ))
 				CommandLine.AppendFormat ( " /d:\"{0}\"", DestinationFolder.TrimEnd ( '\\' ) );

@@ -77,10 +77,11 @@ namespace sxs32msbuild.Tests
 		public void CommandLineHoldsTheSwitchesInOrderAndTheToolRuns ()
 		{
 			File.WriteAllText ( Path.Combine ( folder, "my project.sxs" ), "" );
+			// xbuild turns a plain backslash into a slash here, so root%5C gives the task a trailing backslash.
 			string log;
 			Assert.Equal ( 0, Build ( "ProjectFile=\"my project.sxs\" LogFilePath=\"log.txt\" AutoFix=\"1\" UseGenericProcessorInRef=\"0\""
 				+ " UpdatePrivateAssemblyRef=\"-1\" EmbedClrManifestAs=\"2\" FileSearchOrder=\"1\" CompressIntoMSI=\"1\" ManifestFragmentPath=\"frag\""
-				+ " AssemblyVersionFromFile=\"a.dll\" ManifestSearchRootFolder=\"root\" DestinationFolder=\"out dir\" TraceEnable=\"1\" TraceLevel=\"5\""
+				+ " AssemblyVersionFromFile=\"a.dll\" ManifestSearchRootFolder=\"root%5C\" DestinationFolder=\"out dir\" TraceEnable=\"1\" TraceLevel=\"5\""
 				+ " QuietMode=\"0\" ProcessorArchitecture=\"AnyCPU\" MultipleTlbInSameTag=\"0\" BuildWithNoClr=\"5\" AdditionalOptions=\"/k:7 extra\"", "n", out log ) );
 			Assert.Equal ( new[] { "my project.sxs", "/t:log.txt", "/a:1", "/v:0", "/n:2", "/y:1", "/m:0", "/f:frag", "/g:a.dll", "/r:root",
 				"/d:out dir", "/z:1", "/l:5", "/q:0", "/w:AnyCPU", "/e:1", "/x:1", "/k:7", "extra" }, ToolLines ( log ) );
